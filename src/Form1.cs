@@ -114,6 +114,13 @@ namespace CFLightControl {
 			InitializeComponent();
 		}
 
+		static void Main()
+		{
+			Application.Run(new Form1());
+		}
+
+		private delegate void myMethodDelegate(Intel.UPNP.UPnPDevice device);
+
 
 
 		/// <summary>
