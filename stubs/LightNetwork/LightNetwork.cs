@@ -123,12 +123,13 @@ namespace LightNetwork {
 				if(term.Substring(0, colon) == "protocol") protocol = term.Substring(colon + 1);
 			}
 			if(protocol != "upnp") return "Error: Unknown service protocol";
+			if(Lights.Count == 0 || !string.Equals(type, DeviceType, StringComparison.OrdinalIgnoreCase)) return "No matching services";
 			List<string> urls = new List<string>();
-			for(int i = 0; i < Lights.Count && string.Equals(type, DeviceType, StringComparison.OrdinalIgnoreCase); i++) 
+			for(int i = 0; i < Lights.Count; i++) 
 			{
 				urls.Add(Prefix + i + "/description.xml " + Prefix + i + "/scpd.xml");
 			}
-			return urls.Count == 0 ? "No matching services" : string.Join(" ", urls);
+			return string.Join(" ", urls);
 		}
 	}
 }
