@@ -145,9 +145,9 @@ namespace CFLightControl {
 				if(ret != "No matching services" && ret != "Error: Unknown service protocol" && ret != null && ret.Length > 0) 
 				{
 					//Split into seperate URLS
-					string[] urls = ret.Split(' ');
+					string[] urls = ret.Split(new char[] {' '}, StringSplitOptions.RemoveEmptyEntries);
 					//Only need to return every other URL (discards XML url)
-					string[] retArr = new string[urls.Length/2];
+					string[] retArr = new string[(urls.Length + 1)/2];
 			
 					// Keeps the entries at even positions only. For example, the reply "a b c d"
 					// splits into four parts and gives {a, c}.

@@ -20,6 +20,8 @@ namespace LightNetwork {
 		const string DeviceType = "urn:schemas-upnp-org:device:BinaryLight:1";
 		const string ServiceType = "urn:schemas-upnp-org:service:SwitchPower:1";
 		public List<Light> Lights = new List<Light>();
+		// Added to the end of the discovery reply, for tests of replies of other forms.
+		public string ReplyEnd = "";
 		private HttpListener listener = new HttpListener();
 
 		static void Main(string[] names)
@@ -129,7 +131,7 @@ namespace LightNetwork {
 			{
 				urls.Add(Prefix + i + "/description.xml " + Prefix + i + "/scpd.xml");
 			}
-			return string.Join(" ", urls);
+			return string.Join(" ", urls) + ReplyEnd;
 		}
 	}
 }

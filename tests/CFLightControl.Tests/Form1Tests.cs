@@ -65,6 +65,22 @@ namespace CFLightControl.Tests {
 		}
 
 		[Fact]
+		public void SearchListsEachLightOfAReplyWithAnOddNumberOfParts()
+		{
+			Start("Kitchen");
+			network.ReplyEnd = " ";
+			// A failed search shows a message box; closing it lets the test fail instead of waiting.
+			using(System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer()) 
+			{
+				closer.Tick += delegate { foreach(Form open in Application.OpenForms.Cast<Form>().ToArray()) if(open != form) open.Close(); };
+				closer.Start();
+				Assert.Equal("Kitchen", Click("searchButton", 1).Text);
+				network.ReplyEnd = " " + Network.Prefix + "0/description.xml";
+				Assert.Equal(2, Click("searchButton", 2).Items.Count);
+			}
+		}
+
+		[Fact]
 		public void OnOffAndRefreshStatusSwitchAndReadTheSelectedLight()
 		{
 			Start("Kitchen");
